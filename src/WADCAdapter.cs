@@ -13,7 +13,6 @@ using GSF.Data;
 using GSF.Data.Model;
 using GSF.Diagnostics;
 using GSF.NumericalAnalysis;
-using GSF.Threading;
 using GSF.TimeSeries;
 using GSF.TimeSeries.Adapters;
 using GSF.Units.EE;
@@ -325,7 +324,7 @@ public class WADCAdapter : ActionAdapterBase
     /// </summary>
     [ConnectionStringParameter]
     [Description("Defines the third filter parameter.")]
-    [DefaultValue(0.0814)]
+    [DefaultValue(DefaultFilterParameter3)]
     public double FilterParameter3 { get; set; }
 
     /// <summary>
@@ -341,7 +340,7 @@ public class WADCAdapter : ActionAdapterBase
     /// </summary>
     [ConnectionStringParameter]
     [Description("Defines the fifth filter parameter.")]
-    [DefaultValue(0.8327)]
+    [DefaultValue(DefaultFilterParameter5)]
     public double FilterParameter5 { get; set; }
 
     /// <summary>
@@ -728,8 +727,8 @@ public class WADCAdapter : ActionAdapterBase
 
             string description = $"{Name} {type.ToLowerInvariant()}" + index switch
             {
-                0 => "primary",
-                > 0 => $"backup #{index}",
+                0 => " primary",
+                > 0 => $" backup #{index}",
                 _ => ""
             } + " result measurement";
 
