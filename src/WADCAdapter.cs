@@ -842,8 +842,8 @@ public class WADCAdapter : ActionAdapterBase
                 {
                     // Determine if it is ok to use current signal.
                     bool backUpOk = CanUse(false, m_signalProcessors[backup]);
-                    // currentBackup counts the unusable backups seen in this frame before the
-                    // first usable one. It becomes the index into m_backupSignals when the primary
+                    // currentBackup counts the unusable or absent backups seen in this frame before
+                    // the first usable one. It becomes the index into m_backupSignals when the primary
                     // cannot be used.
                     if (!anyBackUp && !backUpOk)
                     {
@@ -858,6 +858,10 @@ public class WADCAdapter : ActionAdapterBase
                     // Compute output.
                     m_signalProcessors[backup].Compute();
                 }
+            }
+            else if (!anyBackUp)
+            {
+                currentBackup++;
             }
         }
 

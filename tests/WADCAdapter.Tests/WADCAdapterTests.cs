@@ -91,6 +91,7 @@ public sealed class WADCAdapterTests : IDisposable
         List<Dictionary<string, double>> starting = Publish(host, Frames(25, _ => "50,50,50"));
         List<Dictionary<string, double>> unstable = Publish(host, Frames(15, _ => "50.6,50,50"));
         List<Dictionary<string, double>> absent = Publish(host, Frames(15, _ => ",50,50"));
+        List<Dictionary<string, double>> secondBackup = Publish(host, Frames(15, _ => ",,50"));
         List<Dictionary<string, double>> none = Publish(host, Frames(15, _ => ",,"));
 
         // Before any signal was selected, nothing usable publishes only UsePrimary 0 and PMUInUse.
@@ -103,6 +104,9 @@ public sealed class WADCAdapterTests : IDisposable
         Assert.Equal(1.0, unstable[0]["WADC1!CHANGEDPMU"]);
         Assert.DoesNotContain(absent, batch => batch.ContainsKey("WADC1!CHANGEDPMU"));
         Assert.All(unstable.Concat(absent), batch => Assert.Equal((0.0, 1.0), (batch["WADC1!USEPRIMARY"], batch["WADC1!PMUINUSE"])));
+
+        // An absent backup counts as unusable, so the next usable one is selected.
+        Assert.All(secondBackup, batch => Assert.Equal((0.0, 2.0), (batch["WADC1!USEPRIMARY"], batch["WADC1!PMUINUSE"])));
 
         // With nothing usable after that, the last signal is reused.
         Assert.All(none, batch => Assert.Equal((0.0, 0.0), (batch["WADC1!USEPRIMARY"], batch["WADC1!COMMAND"])));
