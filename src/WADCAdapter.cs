@@ -635,10 +635,12 @@ public class WADCAdapter : ActionAdapterBase
             m_configurationReloaded = null;
             m_messageQueueExpirationTimer.Elapsed -= MessageQueueExpirationTimerElapsed;
             m_messageQueueExpirationTimer.Stop();
+            m_messageQueueExpirationTimer.Dispose();
         }
         finally
         {
             m_disposed = true; // Prevent duplicate dispose.
+            base.Dispose(disposing);
         }
     }
 
