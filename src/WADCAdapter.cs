@@ -477,7 +477,7 @@ public class WADCAdapter : ActionAdapterBase
             status.AppendLine("---- Current State ----");
             status.AppendLine();
             status.AppendLine($"            Primary Signal: {m_primarySignal?.Metadata?.TagName ?? "N/A"}");
-            status.AppendLine($"       Backup Signal Count: {m_backupSignals.Length:N0}");
+            status.AppendLine($"       Backup Signal Count: {m_backupSignals?.Length ?? 0:N0}");
             status.AppendLine($"           Currently Using: {m_lastSignal?.Metadata?.TagName ?? "N/A"}");
             status.AppendLine($"              Last Command: {m_lastCommand}");
 
