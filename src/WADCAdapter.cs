@@ -815,7 +815,7 @@ public class WADCAdapter : ActionAdapterBase
     /// <param name="index">Index of the <see cref="IFrame"/> within the one second sample that triggered the publication. Useful for consistent timing.</param>
     protected override void PublishFrame(IFrame frame, int index)
     {
-        bool primaryOsc = true;
+        bool primaryUnavailable = true;
         int currentBackup = 0;
         bool anyBackUp = false;
 
@@ -870,17 +870,17 @@ public class WADCAdapter : ActionAdapterBase
         if (index % PublishInterval != 0)
             return;
 
-        // primaryOsc starts as true, so a primary that is absent from this frame is treated the
+        // primaryUnavailable starts as true, so a primary that is absent from this frame is treated the
         // same as an unusable one.
         if (m_primarySignal is not null && frame.Measurements.ContainsKey(m_primarySignal))
-            primaryOsc = !CanUse(true, m_signalProcessors[m_primarySignal]);
+            primaryUnavailable = !CanUse(true, m_signalProcessors[m_primarySignal]);
 
-        if (primaryOsc)
+        if (primaryUnavailable)
             OnStatusMessage(MessageLevel.Warning, "Primary signal is not available. Using backup signal...");
 
         // If the primary is usable, it is selected. Otherwise the counted backup is selected if
         // any backup was usable, and null is selected if none was.
-        MeasurementKey? signal = primaryOsc ? anyBackUp ? m_backupSignals[currentBackup] : null : m_primarySignal;
+        MeasurementKey? signal = primaryUnavailable ? anyBackUp ? m_backupSignals[currentBackup] : null : m_primarySignal;
         IMeasurement[] outputMeasurements = OutputMeasurements;
         List<IMeasurement> results = [];
 
@@ -896,12 +896,12 @@ public class WADCAdapter : ActionAdapterBase
         }
         else
         {
-            results.Add(Measurement.Clone(outputMeasurements[(int)Output.UsePrimary], primaryOsc ? 0.0D : 1.0D, frame.Timestamp));
+            results.Add(Measurement.Clone(outputMeasurements[(int)Output.UsePrimary], primaryUnavailable ? 0.0D : 1.0D, frame.Timestamp));
         }
 
         // 0 means the primary is in use, and n means backup slot n-1. For example, 1 is the first
         // backup.
-        results.Add(Measurement.Clone(outputMeasurements[(int)Output.PMUInUse], primaryOsc ? currentBackup + 1 : 0.0D, frame.Timestamp));
+        results.Add(Measurement.Clone(outputMeasurements[(int)Output.PMUInUse], primaryUnavailable ? currentBackup + 1 : 0.0D, frame.Timestamp));
 
         // This compares instance identity, not key value. ChangedPMU is published only on a
         // switch, never on the first publish after Initialize.
