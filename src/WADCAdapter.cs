@@ -680,7 +680,7 @@ public class WADCAdapter : ActionAdapterBase
             // Initialize runs again.
             m_signalProcessors[signal] = new WADCSignal(NominalFrequency, MaximumFrequencyDeviation, MaximumPositiveDelay, MaximumNegativeDelay, DetectionThreshold, MaximumCommandThreshold)
             {
-                WashOut1 = new DigitalFilter([DefaultWashOutParameter1, DefaultWashOutParameter2], [1.0, -0.99]),
+                WashOut1 = new DigitalFilter([DefaultWashOutParameter1, DefaultWashOutParameter2], [1.0, -DefaultWashOutParameter3]),
                 DetectionSmoothing = new DigitalFilter([0.09091, 0.09091], [1.0, -0.8182]),
                 Filter = new DigitalFilter([ControlGain * FilterParameter1, ControlGain * FilterParameter2, ControlGain * FilterParameter3], [1.0, -FilterParameter4, -FilterParameter5]),
                 WashOut2 = new DigitalFilter([WashOutParameter1, WashOutParameter2], [1.0, -WashOutParameter3]),
