@@ -483,8 +483,8 @@ public class WADCAdapter : ActionAdapterBase
 
             if (m_lastSignal is not null && m_signalProcessors.TryGetValue(m_lastSignal, out WADCSignal? signal))
             {
-                status.AppendLine($" Current Unlimited Command: {signal?.NonLimitedCommand:N3}");
-                status.AppendLine($"    Current Frequency Diff: {signal?.FrequencyDifference:N3}");
+                status.AppendLine($" Current Unlimited Command: {signal.NonLimitedCommand:N3}");
+                status.AppendLine($"    Current Frequency Diff: {signal.FrequencyDifference:N3}");
             }
 
             status.AppendLine($"      Current Buffer Delay: {m_lastBufferDelay.ToMilliseconds()} ms");
@@ -790,7 +790,7 @@ public class WADCAdapter : ActionAdapterBase
             // m_configurationReloaded, which ends the wait below early, and the wait gives up
             // after 5,000 ms.
             OnConfigurationChanged();
-            OnStatusMessage(MessageLevel.Info, $"Waiting for the newly created output result measurements to be loaded into active configuration...");
+            OnStatusMessage(MessageLevel.Info, "Waiting for the newly created output result measurements to be loaded into active configuration...");
 
             if (!MetadataHelpers.WaitForSignalsToLoad(this, m_configurationReloaded, signalIDs, 5000))
                 OnStatusMessage(MessageLevel.Warning, $"Output measurements not found in active configuration after waiting {MetadataHelpers.ElapsedWaitTimeString(5000)} - adapter may not initialize.");
